@@ -326,7 +326,7 @@ namespace Box.Metrics.Wrappers.CSharp
         /// <param name="url">url endpoint to post data to</param>
         /// <param name="payload">The serialized object (JSON, Protobuf, etc)</param>
         /// <param name="headers">An array of headers</param>
-        /// <returns>The response code from the endpoint (200, 400, 500, etc)</returns>
+        /// <returns>The response code from the endpoint (200, 400, 500, etc), 0 for generic failure</returns>
         public static int PostCallbackImpl(
             IntPtr context,
             string url,
@@ -336,29 +336,41 @@ namespace Box.Metrics.Wrappers.CSharp
             Logging.Info("Posting metric");
             Logging.Debug($"URL: {url}");
 
-            using (var request = new HttpRequestMessage())
+            try
             {
-                request.RequestUri = new Uri(url);
-                request.Method = HttpMethod.Post;
-
-                var content = new StringContent(payload, Encoding.UTF8);
-                foreach (var header in headers)
+                using (var request = new HttpRequestMessage())
                 {
-                    // StringContent already sets Content-Type. Adding a second value for a
-                    // single-valued header throws, so an existing entry is removed first and the
-                    // collector's value wins. Only content headers are accepted on
-                    // content.Headers, and others throw here.
-                    if (content.Headers.Contains(header.Key))
-                    {
-                        content.Headers.Remove(header.Key);
-                    }
-                    content.Headers.Add(header.Key, header.Value);
-                }
-                request.Content = content;
+                    request.RequestUri = new Uri(url);
+                    request.Method = HttpMethod.Post;
 
-                // Blocks until the response arrives and returns the numeric status, e.g. 200 or
-                // 500. Exceptions from the send surface here inside the native callback.
-                return (int)Instance.httpClient.SendAsync(request).Result.StatusCode;
+                    var content = new StringContent(payload, Encoding.UTF8);
+                    foreach (var header in headers)
+                    {
+                        // StringContent already sets Content-Type. Adding a second value for a
+                        // single-valued header throws, so an existing entry is removed first and the
+                        // collector's value wins. Only content headers are accepted on
+                        // content.Headers, and others throw here and are caught below.
+                        if (content.Headers.Contains(header.Key))
+                        {
+                            content.Headers.Remove(header.Key);
+                        }
+                        content.Headers.Add(header.Key, header.Value);
+                    }
+                    request.Content = content;
+
+                    // Blocks until the response arrives and returns the numeric status, e.g. 200 or
+                    // 500. Exceptions from the send are caught below and reported as 0.
+                    using (var response = Instance.httpClient.SendAsync(request).Result)
+                    {
+                        return (int)response.StatusCode;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                // The collector treats 0 as a generic failure; an exception must not reach it.
+                Logging.Error($"Failed to post metrics - error: {e.Message}");
+                return 0;
             }
         }
 

@@ -124,5 +124,15 @@ namespace Box.Metrics.Wrappers.CSharp.Tests
             Assert.Equal("retried", Assert.Single(JsonDocument.Parse(endpoint.Posts[1].Body).RootElement.EnumerateArray())
                 .GetProperty("name").GetString());
         }
+
+        [Fact]
+        public void UnreachableEndpointIsLoggedAsFailedPost()
+        {
+            BoxMetrics.Init(Configuration("device-4"));
+            endpoint.Dispose();
+
+            Assert.True(BoxMetrics.Record("unsent"));
+            Assert.Contains("[Error] Posting metrics failed with status 0", log.ToString());
+        }
     }
 }
